@@ -1,0 +1,9 @@
+namespace UnityAC
+{
+    internal enum AddResult
+    {
+        Added,
+        Duplicate,
+        Failed
+    }
+}

@@ -1,0 +1,10 @@
+namespace UnityAC
+{
+    internal enum RelayEventKind
+    {
+        Connected,
+        Disconnected,
+        Message,
+        Fatal
+    }
+}
