@@ -1,9 +1,0 @@
-namespace UnityAC
-{
-    internal enum AddResult
-    {
-        Added,
-        Duplicate,
-        Failed
-    }
-}
