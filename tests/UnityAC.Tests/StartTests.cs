@@ -36,6 +36,19 @@ namespace UnityAC.Tests
         }
 
         [Fact]
+        public void ADamagedKeyIsReportedInChat()
+        {
+            using (World world = new World(withRelay: false))
+            {
+                Directory.CreateDirectory(World.UnityFolder);
+                File.WriteAllText(Path.Combine(World.UnityFolder, "identity.key"), "AAAA");
+                Player alice = world.Login("Alice");
+                Assert.True(alice.Saw("Error: InvalidDataException: The Unity key at "));
+                Assert.Null(alice.Plugin.relay);
+            }
+        }
+
+        [Fact]
         public void ConnectsToTheRelay()
         {
             using (World world = new World())
