@@ -32,7 +32,6 @@ namespace UnityAC.Tests
 
         public World(bool withRelay = true, string moderator = "")
         {
-            if (Directory.Exists(UnityFolder)) Directory.Delete(UnityFolder, true);
             if (!withRelay) return;
             string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Relay.exe");
             ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + exe + "\" 0 " + moderator);
@@ -83,6 +82,7 @@ namespace UnityAC.Tests
                 relay.Kill();
                 relay.Dispose();
             }
+            if (Directory.Exists(Folder)) Directory.Delete(Folder, true);
         }
     }
 
