@@ -19,8 +19,8 @@ namespace UnityAC
         private static PluginCore current;
 
         internal readonly SocialModel model = new SocialModel();
-        internal readonly ChatLinks links = new ChatLinks();
-        internal ClientConfig config;
+        private readonly ChatLinks links = new ChatLinks();
+        private ClientConfig config;
         internal RelayClient relay;
         internal IUnityUi ui;
         private string token;

@@ -11,13 +11,11 @@ namespace VirindiViewService
 {
     public enum WriteTextFormats { None, Center, Right }
 
+    // An icon; nothing is drawn, so it is not kept.
     public sealed class ACImage
     {
-        public readonly Bitmap Image;
-
         public ACImage(Bitmap bitmap)
         {
-            Image = new Bitmap(bitmap);
         }
     }
 

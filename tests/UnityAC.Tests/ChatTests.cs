@@ -11,8 +11,7 @@ namespace UnityAC.Tests
         {
             using (World world = new World())
             {
-                Player alice = world.Login("Alice"), bob = world.Login("Bob");
-                world.Until(() => alice.Connected && bob.Connected, "both connected");
+                Player alice = world.Connect("Alice"), bob = world.Connect("Bob");
                 alice.Type("/u hello <everyone>");
                 world.Until(() => bob.Saw(">Alice@Test<\\Tell>: hello everyone")
                     && alice.Saw(">Alice@Test<\\Tell>: hello everyone"), "both see Alice's line");
@@ -24,8 +23,7 @@ namespace UnityAC.Tests
         {
             using (World world = new World())
             {
-                Player alice = world.Login("Alice"), bob = world.Login("Bob");
-                world.Until(() => alice.Connected && bob.Connected, "both connected");
+                Player alice = world.Connect("Alice"), bob = world.Connect("Bob");
                 alice.Type("/ut Bob@Test, hi Bob");
                 world.Until(() => bob.Saw(">Alice@Test<\\Tell> tells you, \"hi Bob\"")
                     && alice.Saw("You tell <Tell:IIDString:1431193940:0>Bob@Test<\\Tell>, \"hi Bob\""), "both see it");
@@ -44,8 +42,7 @@ namespace UnityAC.Tests
         {
             using (World world = new World())
             {
-                Player alice = world.Login("Alice"), bob = world.Login("Bob");
-                world.Until(() => alice.Connected && bob.Connected, "both connected");
+                Player alice = world.Connect("Alice"), bob = world.Connect("Bob");
                 alice.Plugin.SendPrivate("Bob@Test", "read me");
                 world.Until(() => bob.Saw("read me"), "Bob gets it");
                 bob.Leave();
@@ -68,12 +65,10 @@ namespace UnityAC.Tests
         {
             using (World world = new World())
             {
-                Player carol = world.Login("Carol");
-                world.Until(() => carol.Connected, "Carol known to the relay");
+                Player carol = world.Connect("Carol");
                 carol.Leave();
 
-                Player alice = world.Login("Alice");
-                world.Until(() => alice.Connected, "Alice connected");
+                Player alice = world.Connect("Alice");
                 alice.Type("/ut Carol@Test, while you were out");
                 world.Until(() => alice.Saw("You tell"), "sent");
 
@@ -83,8 +78,7 @@ namespace UnityAC.Tests
 
                 // Had it not been ACKed, the relay would deliver it again and a fresh history show it.
                 File.Delete(Path.Combine(World.UnityFolder, "messages.txt"));
-                carol = world.Login("Carol");
-                world.Until(() => carol.Connected, "Carol back");
+                carol = world.Connect("Carol");
                 world.Settle();
                 Assert.False(carol.Saw("while you were out"));
             }
@@ -95,8 +89,7 @@ namespace UnityAC.Tests
         {
             using (World world = new World())
             {
-                Player alice = world.Login("Alice"), bob = world.Login("Bob");
-                world.Until(() => alice.Connected && bob.Connected, "both connected");
+                Player alice = world.Connect("Alice"), bob = world.Connect("Bob");
                 string history = Path.Combine(World.UnityFolder, "messages.txt");
                 Directory.CreateDirectory(history);
 
@@ -116,8 +109,7 @@ namespace UnityAC.Tests
         {
             using (World world = new World())
             {
-                Player alice = world.Login("Alice");
-                world.Until(() => alice.Connected, "connected");
+                Player alice = world.Connect("Alice");
 
                 Assert.False(alice.Plugin.SendPrivate("Bob", "hi"));
                 Assert.True(alice.Saw("\"Bob\" isn't a player. Use name@server."));
@@ -145,8 +137,7 @@ namespace UnityAC.Tests
         {
             using (World world = new World())
             {
-                Player alice = world.Login("Alice"), bob = world.Login("Bob");
-                world.Until(() => alice.Connected && bob.Connected, "both connected");
+                Player alice = world.Connect("Alice"), bob = world.Connect("Bob");
                 bob.Type("/u hi");
                 world.Until(() => alice.Saw("Bob@Test<\\Tell>: hi"), "Bob's line");
 
@@ -164,8 +155,7 @@ namespace UnityAC.Tests
         {
             using (World world = new World())
             {
-                Player alice = world.Login("Alice"), bob = world.Login("Bob");
-                world.Until(() => alice.Connected && bob.Connected, "both connected");
+                Player alice = world.Connect("Alice"), bob = world.Connect("Bob");
                 alice.Type("/unity who");
                 world.Until(() => alice.Saw("On Unity: "), "the answer");
                 string line = alice.Host.Chat.Find(l => l.Contains("On Unity: "));

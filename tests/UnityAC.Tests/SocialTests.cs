@@ -12,8 +12,7 @@ namespace UnityAC.Tests
         {
             using (World world = new World())
             {
-                Player alice = world.Login("Alice"), bob = world.Login("Bob");
-                world.Until(() => alice.Connected && bob.Connected, "both connected");
+                Player alice = world.Connect("Alice"), bob = world.Connect("Bob");
                 alice.Controls<HudTextBox>()[0].Text = "bob@test";
                 alice.Button("Add Friend").Press();
                 world.Until(() => alice.Model.FindFriend("Bob@Test") != null && alice.Model.FindFriend("Bob@Test").Online, "Bob online");
@@ -33,8 +32,7 @@ namespace UnityAC.Tests
         {
             using (World world = new World())
             {
-                Player bob = world.Login("Bob"), carol = world.Login("Carol");
-                world.Until(() => bob.Connected && carol.Connected, "Bob and Carol connected");
+                Player bob = world.Connect("Bob"), carol = world.Connect("Carol");
                 File.AppendAllText(World.Ini, "Ignore=Carol@Test\n");
                 Player alice = world.Login("Alice");
                 world.Until(() => alice.Model.IsSquelched("Carol@Test"), "Carol squelched from Ignore=");
@@ -60,8 +58,7 @@ namespace UnityAC.Tests
         {
             using (World world = new World())
             {
-                Player alice = world.Login("Alice"), bob = world.Login("Bob");
-                world.Until(() => alice.Connected && bob.Connected, "both connected");
+                Player alice = world.Connect("Alice"), bob = world.Connect("Bob");
                 alice.Type("/unity report Bob@Test spamming global");
                 world.Until(() => alice.Saw("Your report about Bob@Test was sent"), "the relay's SYS");
             }
@@ -72,8 +69,7 @@ namespace UnityAC.Tests
         {
             using (World world = new World())
             {
-                Player alice = world.Login("Alice");
-                world.Until(() => alice.Connected, "connected");
+                Player alice = world.Connect("Alice");
                 alice.Button("Link a phone or browser").Press();
                 world.Until(() => alice.Model.WebCode.Length == 6, "a code");
                 Assert.True(alice.Model.WebCodeExpiresUtc > DateTime.UtcNow);
@@ -90,8 +86,7 @@ namespace UnityAC.Tests
         {
             using (World world = new World())
             {
-                Player alice = world.Login("Alice", DecalHost.Host.AppearOfflineOption), bob = world.Login("Bob");
-                world.Until(() => alice.Connected && bob.Connected, "both connected");
+                Player alice = world.Connect("Alice", DecalHost.Host.AppearOfflineOption), bob = world.Connect("Bob");
                 Assert.True(alice.Model.AppearOffline);
                 bob.Type("/unity friend Alice@Test");
                 bob.Type("/unity who");
@@ -109,8 +104,7 @@ namespace UnityAC.Tests
         {
             using (World world = new World())
             {
-                Player alice = world.Login("Alice");
-                world.Until(() => alice.Connected, "connected");
+                Player alice = world.Connect("Alice");
                 alice.Type("/unity");
                 alice.Controls<HudCheckBox>()[1].Checked = true;
                 Assert.Contains("ChatWindows=Main, 1", File.ReadAllText(World.Ini));
@@ -138,8 +132,7 @@ namespace UnityAC.Tests
         {
             using (World world = new World(moderator: "Mod@Test"))
             {
-                Player mod = world.Login("Mod"), bob = world.Login("Bob");
-                world.Until(() => mod.Connected && bob.Connected, "both connected");
+                Player mod = world.Connect("Mod"), bob = world.Connect("Bob");
                 bob.Type("/unity mod mute Mod@Test");
                 world.Until(() => bob.Saw("Only moderators can do that."), "NOT_MOD");
 

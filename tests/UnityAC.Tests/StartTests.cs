@@ -53,8 +53,7 @@ namespace UnityAC.Tests
         {
             using (World world = new World())
             {
-                Player alice = world.Login("Alice");
-                world.Until(() => alice.Connected, "connected");
+                Player alice = world.Connect("Alice");
                 Assert.Equal("Alice@Test", alice.Model.Me);
                 Assert.Contains("TLS 1.2", alice.Model.Status);
                 Assert.True(alice.Saw("Connected to Unity as Alice@Test over TLS 1.2."));
@@ -66,8 +65,7 @@ namespace UnityAC.Tests
         {
             using (World world = new World())
             {
-                Player first = world.Login("Alice");
-                world.Until(() => first.Connected, "the first key connected");
+                Player first = world.Connect("Alice");
                 first.Leave();
 
                 File.Delete(Path.Combine(World.UnityFolder, "identity.key"));

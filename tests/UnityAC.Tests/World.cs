@@ -51,6 +51,13 @@ namespace UnityAC.Tests
             return player;
         }
 
+        public Player Connect(string name, int optionFlags = 0)
+        {
+            Player player = Login(name, optionFlags);
+            Until(() => player.Connected, name + " connected");
+            return player;
+        }
+
         // Pumps every player's frames until done() holds.
         public void Until(Func<bool> done, string what)
         {
