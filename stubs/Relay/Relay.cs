@@ -354,7 +354,7 @@ namespace UnityRelay
         // MOD mute|unmute|kick|ban, target
         private static void Moderate(Session session, string[] fields)
         {
-            if (!Moderators.Contains(Protocol.Identity(session.Player.Name, session.Player.Server)))
+            if (!IsModerator(session.Player))
             {
                 session.Send(Protocol.Err, Protocol.ErrNotModerator, "Only moderators can do that.");
                 return;
@@ -446,9 +446,14 @@ namespace UnityRelay
             return false;
         }
 
+        private static bool IsModerator(Player player)
+        {
+            return Moderators.Contains(Protocol.Identity(player.Name, player.Server));
+        }
+
         private static string Flags(Player player)
         {
-            return Moderators.Contains(Protocol.Identity(player.Name, player.Server)) ? Protocol.ModeratorFlag : string.Empty;
+            return IsModerator(player) ? Protocol.ModeratorFlag : string.Empty;
         }
 
         private static string Seconds(long seconds)
