@@ -61,20 +61,20 @@ namespace UnityAC.Tests
         // Pumps every player's frames until done() holds.
         public void Until(Func<bool> done, string what)
         {
-            DateTime deadline = DateTime.UtcNow.AddSeconds(20);
-            while (!done() && DateTime.UtcNow < deadline)
-            {
-                foreach (Player player in players.ToArray()) player.Host.Frame();
-                Thread.Sleep(20);
-            }
+            Pump(done, 20);
             Assert.True(done(), "Timed out waiting for: " + what);
         }
 
         // Pumps for a while, for what must not happen.
         public void Settle()
         {
-            DateTime end = DateTime.UtcNow.AddSeconds(1.5);
-            while (DateTime.UtcNow < end)
+            Pump(() => false, 1.5);
+        }
+
+        private void Pump(Func<bool> done, double seconds)
+        {
+            DateTime deadline = DateTime.UtcNow.AddSeconds(seconds);
+            while (!done() && DateTime.UtcNow < deadline)
             {
                 foreach (Player player in players.ToArray()) player.Host.Frame();
                 Thread.Sleep(20);
