@@ -129,6 +129,7 @@ namespace UnityAC
             {
                 try
                 {
+                    RefreshIfChanged(); // keeps the unread marks another character wrote meanwhile
                     Directory.CreateDirectory(Identity.Folder);
                     File.AppendAllText(HistoryPath, Serialize(pm) + "\n", Encoding.UTF8);
                     loadedLength = new FileInfo(HistoryPath).Length;
@@ -151,6 +152,7 @@ namespace UnityAC
 
         public void MarkRead(string me, string other)
         {
+            RefreshIfChanged();
             Conversation conversation;
             if (!conversations.TryGetValue(ConversationKey(me, other), out conversation)) return;
             if (conversation.Unread == 0) return;

@@ -61,6 +61,30 @@ namespace UnityAC.Tests
         }
 
         [Fact]
+        public void EveryCharacterOnThePcKeepsItsUnreadMarks()
+        {
+            using (World world = new World())
+            {
+                Player alice = world.Connect("Alice"), bob = world.Connect("Bob"), carol = world.Connect("Carol");
+                alice.Type("/ut Bob@Test, for Bob");
+                world.Until(() => bob.Saw("for Bob") && alice.Saw("for Bob"), "Bob gets it");
+                bob.Type("/unity");
+
+                // Alice and Bob play on this PC too; each one's marks stay when the other writes.
+                carol.Type("/ut Alice@Test, for Alice");
+                world.Until(() => alice.Saw("for Alice"), "Alice gets it");
+                MessageStore reloaded = new MessageStore();
+                reloaded.Load();
+                Assert.Equal(1, reloaded.UnreadFor("bob@test"));
+
+                bob.Controls<HudList>()[1].ClickRow(0, 0);
+                reloaded.Load();
+                Assert.Equal(0, reloaded.UnreadFor("bob@test"));
+                Assert.Equal(1, reloaded.UnreadFor("alice@test"));
+            }
+        }
+
+        [Fact]
         public void MessagesForAnOfflinePlayerArriveAtTheirLoginOnce()
         {
             using (World world = new World())
