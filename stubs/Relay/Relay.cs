@@ -1,5 +1,5 @@
 // A stand-in for the Unity relay, the maker's server, which can't be had here. It is a small working
-// relay that speaks src/Source/UnityAC/Protocol.cs (compiled in, so both sides stay in sync) over TLS,
+// relay that speaks src/Protocol.cs (compiled in, so both sides stay in sync) over TLS,
 // with a self-signed certificate it makes with openssl on first start and keeps beside it. It keeps
 // everything in memory but the reports, which go to reports.txt beside it.
 //
