@@ -28,7 +28,7 @@ namespace UnityAC
         }
 
         public string RelayHost = DefaultRelayHost;
-        public int RelayPort = 7654;
+        public int RelayPort = Protocol.DefaultPort;
         public string PinSha256 = DefaultPinSha256;
 
         public bool Enabled = true;
@@ -144,7 +144,7 @@ namespace UnityAC
             sb.AppendLine();
             sb.AppendLine("# Leave RelayHost, RelayPort and PinSha256 empty to use the built-in relay.");
             sb.AppendLine("RelayHost=" + (UsesDefaultRelay ? string.Empty : RelayHost));
-            sb.AppendLine("RelayPort=" + (RelayPort == 7654 ? string.Empty
+            sb.AppendLine("RelayPort=" + (RelayPort == Protocol.DefaultPort ? string.Empty
                 : RelayPort.ToString(CultureInfo.InvariantCulture)));
             sb.AppendLine("# Only needed for another relay that uses a self-signed certificate.");
             sb.AppendLine("PinSha256=" + (UsesDefaultRelay && PinSha256 == DefaultPinSha256 ? string.Empty : PinSha256));

@@ -31,7 +31,7 @@ namespace UnityAC
                     return line;
                 }
 
-                if (count >= 4096)
+                if (count >= Protocol.MaxLineBytes)
                     throw new IOException("The relay sent a line that was too long.");
 
                 int read = stream.Read(buffer, count, buffer.Length - count);

@@ -57,7 +57,7 @@ namespace UnityAC
         private BlockingQueue<string> outbound; // null while disconnected
         private readonly object sync = new object();
 
-        public int ProtocolVersion = 2;
+        public int ProtocolVersion = Protocol.Version;
 
         public RelayClient(string host, int port, string pinSha256, string token,
                            string name, string server, string clientVersion)
@@ -175,20 +175,20 @@ namespace UnityAC
                     LineReader reader = new LineReader(ssl);
 
                     WriteLine(ssl, Protocol.Encode(
-                        "HELLO", ProtocolVersion.ToString(CultureInfo.InvariantCulture),
-                        clientVersion, token, name, server, hidden ? "h" : string.Empty));
+                        Protocol.Hello, ProtocolVersion.ToString(CultureInfo.InvariantCulture),
+                        clientVersion, token, name, server, hidden ? Protocol.HiddenFlag : string.Empty));
 
                     string first = reader.ReadLine();
                     if (first == null) throw new IOException("The relay closed the connection.");
                     string[] reply = Protocol.Decode(first);
-                    if (reply[0] == "ERR")
+                    if (reply[0] == Protocol.Err)
                     {
                         // ERR before WELCOME is the handshake refusing; only a
                         // fatal code stops the retries.
                         if (HandleError(reply)) fatal = true;
                         return;
                     }
-                    if (reply[0] != "WELCOME") throw new IOException("Unexpected reply from the relay.");
+                    if (reply[0] != Protocol.Welcome) throw new IOException("Unexpected reply from the relay.");
 
                     queue = new BlockingQueue<string>();
                     lock (sync) outbound = queue;
@@ -209,9 +209,9 @@ namespace UnityAC
                         while (!stopping && (raw = reader.ReadLine()) != null)
                         {
                             string[] fields = Protocol.Decode(raw);
-                            if (fields[0] == "PONG") continue;
-                            if (fields[0] == "ERR" && HandleError(fields)) { fatal = true; return; }
-                            if (fields[0] != "ERR") Post(RelayEventKind.Message, fields, null, null);
+                            if (fields[0] == Protocol.Pong) continue;
+                            if (fields[0] == Protocol.Err && HandleError(fields)) { fatal = true; return; }
+                            if (fields[0] != Protocol.Err) Post(RelayEventKind.Message, fields, null, null);
                         }
                     }
                     finally
@@ -300,7 +300,7 @@ namespace UnityAC
                     if (!haveLine)
                     {
                         if (queue.IsClosed) return;
-                        WriteLine(ssl, "PING");        // keepalive
+                        WriteLine(ssl, Protocol.Ping);        // keepalive
                         continue;
                     }
                     WriteLine(ssl, line);
