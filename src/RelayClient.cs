@@ -31,7 +31,6 @@ namespace UnityAC
         // Outbound keepalive, and how long the writer thread waits for traffic
         // before sending one. Must stay well inside ReadTimeoutMs.
         private const int PingIntervalMs = 30000;
-        private const SslProtocols Tls12 = SslProtocols.Tls12;
 
         // Waits between connection attempts; the last value is the ceiling.
         private static readonly int[] BackoffSeconds = { 2, 5, 10, 20, 30, 60 };
@@ -360,7 +359,7 @@ namespace UnityAC
                 case SslProtocols.Tls: return "TLS 1.0";
                 case SslProtocols.Tls11: return "TLS 1.1";
                 case SslProtocols.Tls12: return "TLS 1.2";
-                case (SslProtocols)12288: return "TLS 1.3";
+                case SslProtocols.Tls13: return "TLS 1.3";
                 default: return protocol.ToString();
             }
         }
