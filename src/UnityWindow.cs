@@ -17,7 +17,7 @@ namespace UnityAC
         private const int Height = 354;
         private const int Pad = 4;
         private const int RowHeight = 20;
-        private const int InnerWidth = 400 - 2 * Pad;
+        private const int InnerWidth = Width - 2 * Pad;
         private const int ScrollBarRoom = 24;
         private const int ThreadWrapChars = 58;
         private const int ThreadMaxMessages = 100;
@@ -160,7 +160,7 @@ namespace UnityAC
             view.Controls.HeadControl = root;
 
             tabs = new HudTabView();
-            root.AddControl(tabs, new System.Drawing.Rectangle(0, 0, Width, Height));
+            root.AddControl(tabs, new Rectangle(0, 0, Width, Height));
 
             BuildFriendsTab(AddTab("Friends"));
             BuildMessagesTab(AddTab("Messages"));
@@ -179,22 +179,22 @@ namespace UnityAC
 
         private void BuildFriendsTab(HudFixedLayout layout)
         {
-            friendList = AddList(layout, new System.Drawing.Rectangle(Pad, Pad, InnerWidth, 196),
+            friendList = AddList(layout, new Rectangle(Pad, Pad, InnerWidth, 196),
                 new[] { 250, 118 });
             friendList.Click += delegate(object sender, int row, int col) { OnRowClicked(friendRows, row); };
 
-            friendInput = AddTextBox(layout, new System.Drawing.Rectangle(Pad, 206, 220, RowHeight));
-            AddButton(layout, "Add Friend", new System.Drawing.Rectangle(230, 206, 90, RowHeight))
+            friendInput = AddTextBox(layout, new Rectangle(Pad, 206, 220, RowHeight));
+            AddButton(layout, "Add Friend", new Rectangle(230, 206, 90, RowHeight))
                 .Hit += delegate { Safe(() => SubmitList(friendInput, true)); };
 
-            friendStatus = AddText(layout, string.Empty, new System.Drawing.Rectangle(Pad, 232, InnerWidth, 16), DimColor);
+            friendStatus = AddText(layout, string.Empty, new Rectangle(Pad, 232, InnerWidth, 16), DimColor);
             AddText(layout, "Click a name for options. Type name@server to add someone.",
-                new System.Drawing.Rectangle(Pad, 250, InnerWidth, 16), DimColor);
+                new Rectangle(Pad, 250, InnerWidth, 16), DimColor);
         }
 
         private void BuildMessagesTab(HudFixedLayout layout)
         {
-            conversationList = AddList(layout, new System.Drawing.Rectangle(Pad, Pad, InnerWidth, 72),
+            conversationList = AddList(layout, new Rectangle(Pad, Pad, InnerWidth, 72),
                 new[] { 260, 108 });
             conversationList.Click += delegate(object sender, int row, int col)
             {
@@ -204,24 +204,24 @@ namespace UnityAC
                 });
             };
 
-            threadTitle = AddText(layout, string.Empty, new System.Drawing.Rectangle(Pad, 80, InnerWidth, 16), HeaderColor);
-            threadList = AddList(layout, new System.Drawing.Rectangle(Pad, 98, InnerWidth, 110), new[] { 368 });
+            threadTitle = AddText(layout, string.Empty, new Rectangle(Pad, 80, InnerWidth, 16), HeaderColor);
+            threadList = AddList(layout, new Rectangle(Pad, 98, InnerWidth, 110), new[] { 368 });
 
             // To/Message take the width left of the Send button (64) and a small gap.
             const int sendRight = Width - Pad;
             const int inputLeft = ThreadWrapChars;
             int inputWidth = sendRight - inputLeft - 64 - 6;
-            AddText(layout, "To", new System.Drawing.Rectangle(Pad, 216, 50, 16), DimColor);
-            toInput = AddTextBox(layout, new System.Drawing.Rectangle(inputLeft, 214, inputWidth, RowHeight));
-            AddText(layout, "Message", new System.Drawing.Rectangle(Pad, 242, 50, 16), DimColor);
-            messageInput = AddTextBox(layout, new System.Drawing.Rectangle(inputLeft, 240, inputWidth, RowHeight));
-            AddButton(layout, "Send", new System.Drawing.Rectangle(sendRight - 64, 240, 64, RowHeight))
+            AddText(layout, "To", new Rectangle(Pad, 216, 50, 16), DimColor);
+            toInput = AddTextBox(layout, new Rectangle(inputLeft, 214, inputWidth, RowHeight));
+            AddText(layout, "Message", new Rectangle(Pad, 242, 50, 16), DimColor);
+            messageInput = AddTextBox(layout, new Rectangle(inputLeft, 240, inputWidth, RowHeight));
+            AddButton(layout, "Send", new Rectangle(sendRight - 64, 240, 64, RowHeight))
                 .Hit += delegate { Safe(SendMessage); };
 
             // A long answer can be composed in the game's own chat bar instead; this fills and
             // focuses it.
             AddButton(layout, "Write a long message in the chat bar",
-                new System.Drawing.Rectangle(inputLeft, 266, inputWidth, RowHeight))
+                new Rectangle(inputLeft, 266, inputWidth, RowHeight))
                 .Hit += delegate
                 {
                     Safe(delegate
@@ -232,32 +232,32 @@ namespace UnityAC
                 };
 
             AddText(layout, "Players who are offline get your message the next time they log in.",
-                new System.Drawing.Rectangle(Pad, 294, InnerWidth, 16), DimColor);
+                new Rectangle(Pad, 294, InnerWidth, 16), DimColor);
         }
 
         private void BuildSquelchTab(HudFixedLayout layout)
         {
-            squelchList = AddList(layout, new System.Drawing.Rectangle(Pad, Pad, InnerWidth, 196), new[] { 368 });
+            squelchList = AddList(layout, new Rectangle(Pad, Pad, InnerWidth, 196), new[] { 368 });
             squelchList.Click += delegate(object sender, int row, int col) { OnRowClicked(squelchRows, row); };
 
-            squelchInput = AddTextBox(layout, new System.Drawing.Rectangle(Pad, 206, 220, RowHeight));
-            AddButton(layout, "Squelch", new System.Drawing.Rectangle(230, 206, 90, RowHeight))
+            squelchInput = AddTextBox(layout, new Rectangle(Pad, 206, 220, RowHeight));
+            AddButton(layout, "Squelch", new Rectangle(230, 206, 90, RowHeight))
                 .Hit += delegate { Safe(() => SubmitList(squelchInput, false)); };
 
             AddText(layout, "Squelched players' Unity chat and private messages never reach you,",
-                new System.Drawing.Rectangle(Pad, 232, InnerWidth, 16), DimColor);
+                new Rectangle(Pad, 232, InnerWidth, 16), DimColor);
             AddText(layout, "on any of your characters or PCs. They aren't told.",
-                new System.Drawing.Rectangle(Pad, 248, InnerWidth, 16), DimColor);
+                new Rectangle(Pad, 248, InnerWidth, 16), DimColor);
         }
 
         private void BuildSettingsTab(HudFixedLayout layout)
         {
-            AddText(layout, "Show Unity chat in:", new System.Drawing.Rectangle(Pad, Pad, InnerWidth, 16), HeaderColor);
+            AddText(layout, "Show Unity chat in:", new Rectangle(Pad, Pad, InnerWidth, 16), HeaderColor);
             for (int i = 0; i < windowBoxes.Length; i++)
             {
                 int target = 1 + i; // 1 = Main, 2-5 = chat tabs
                 var box = new HudCheckBox();
-                layout.AddControl(box, new System.Drawing.Rectangle(Pad + i * 76, 22, 72, RowHeight));
+                layout.AddControl(box, new Rectangle(Pad + i * 76, 22, 72, RowHeight));
                 box.Text = target == 1 ? "Main" : "Chat " + ClientConfig.ChatWindowLabel(target);
                 box.Change += delegate
                 {
@@ -269,36 +269,36 @@ namespace UnityAC
             }
 
             enabledBox = new HudCheckBox();
-            layout.AddControl(enabledBox, new System.Drawing.Rectangle(Pad, 50, 220, RowHeight));
+            layout.AddControl(enabledBox, new Rectangle(Pad, 50, 220, RowHeight));
             enabledBox.Text = "Connect to Unity";
             enabledBox.Change += delegate { if (!syncingChecks) Safe(() => actions.SetEnabled(enabledBox.Checked)); };
 
-            meText = AddText(layout, string.Empty, new System.Drawing.Rectangle(Pad, 78, InnerWidth, 16), TextColor);
-            statusText = AddText(layout, string.Empty, new System.Drawing.Rectangle(Pad, 94, InnerWidth, 16), TextColor);
-            offlineText = AddText(layout, string.Empty, new System.Drawing.Rectangle(Pad, 110, InnerWidth, 16), DimColor);
+            meText = AddText(layout, string.Empty, new Rectangle(Pad, 78, InnerWidth, 16), TextColor);
+            statusText = AddText(layout, string.Empty, new Rectangle(Pad, 94, InnerWidth, 16), TextColor);
+            offlineText = AddText(layout, string.Empty, new Rectangle(Pad, 110, InnerWidth, 16), DimColor);
 
             BuildWebSection(layout, 136);
 
-            AddText(layout, "Commands:", new System.Drawing.Rectangle(Pad, 210, InnerWidth, 16), HeaderColor);
+            AddText(layout, "Commands:", new Rectangle(Pad, 210, InnerWidth, 16), HeaderColor);
             AddText(layout, "/u message - talk to everyone on Unity",
-                new System.Drawing.Rectangle(Pad, 228, InnerWidth, 16), DimColor);
+                new Rectangle(Pad, 228, InnerWidth, 16), DimColor);
             AddText(layout, "/ut name@server, message - private message",
-                new System.Drawing.Rectangle(Pad, 244, InnerWidth, 16), DimColor);
+                new Rectangle(Pad, 244, InnerWidth, 16), DimColor);
             AddText(layout, "/ur message - reply to your last private message",
-                new System.Drawing.Rectangle(Pad, 260, InnerWidth, 16), DimColor);
+                new Rectangle(Pad, 260, InnerWidth, 16), DimColor);
             AddText(layout, "/unity help - everything else",
-                new System.Drawing.Rectangle(Pad, 276, InnerWidth, 16), DimColor);
+                new Rectangle(Pad, 276, InnerWidth, 16), DimColor);
         }
 
         // Linking a phone or browser, and unlinking all of them with a confirming second click.
         private void BuildWebSection(HudFixedLayout layout, int top)
         {
-            AddText(layout, "Phone & browser:", new System.Drawing.Rectangle(Pad, top, InnerWidth, 16), HeaderColor);
+            AddText(layout, "Phone & browser:", new Rectangle(Pad, top, InnerWidth, 16), HeaderColor);
 
-            AddButton(layout, "Link a phone or browser", new System.Drawing.Rectangle(Pad, top + 18, 190, RowHeight))
+            AddButton(layout, "Link a phone or browser", new Rectangle(Pad, top + 18, 190, RowHeight))
                 .Hit += delegate { Safe(actions.LinkWeb); };
 
-            unlinkButton = AddButton(layout, "Unlink all", new System.Drawing.Rectangle(200, top + 18, 130, RowHeight));
+            unlinkButton = AddButton(layout, "Unlink all", new Rectangle(200, top + 18, 130, RowHeight));
             unlinkButton.Hit += delegate
             {
                 Safe(delegate
@@ -315,7 +315,7 @@ namespace UnityAC
                 });
             };
 
-            webText = AddText(layout, string.Empty, new System.Drawing.Rectangle(Pad, top + 44, InnerWidth, 16), DimColor);
+            webText = AddText(layout, string.Empty, new Rectangle(Pad, top + 44, InnerWidth, 16), DimColor);
         }
 
         // ---- the popup ------------------------------------------------------------------
@@ -328,11 +328,11 @@ namespace UnityAC
             var root = new HudFixedLayout();
             popup.Controls.HeadControl = root;
 
-            popupTitle = AddText(root, string.Empty, new System.Drawing.Rectangle(Pad, Pad, 192, 18), HeaderColor);
+            popupTitle = AddText(root, string.Empty, new Rectangle(Pad, Pad, 192, 18), HeaderColor);
 
-            AddButton(root, "Private Message", new System.Drawing.Rectangle(Pad, 26, 192, 22))
+            AddButton(root, "Private Message", new Rectangle(Pad, 26, 192, 22))
                 .Hit += delegate { Safe(delegate { popup.Visible = false; OpenConversation(popupTarget); }); };
-            popupFriend = AddButton(root, "Add Friend", new System.Drawing.Rectangle(Pad, 52, 192, 22));
+            popupFriend = AddButton(root, "Add Friend", new Rectangle(Pad, 52, 192, 22));
             popupFriend.Hit += delegate
             {
                 Safe(delegate
@@ -341,7 +341,7 @@ namespace UnityAC
                     actions.SetFriend(popupTarget, model.FindFriend(popupTarget) == null);
                 });
             };
-            popupSquelch = AddButton(root, "Squelch", new System.Drawing.Rectangle(Pad, 78, 192, 22));
+            popupSquelch = AddButton(root, "Squelch", new Rectangle(Pad, 78, 192, 22));
             popupSquelch.Hit += delegate
             {
                 Safe(delegate
@@ -350,7 +350,7 @@ namespace UnityAC
                     actions.SetSquelch(popupTarget, !model.IsSquelched(popupTarget));
                 });
             };
-            popupReport = AddButton(root, "Report", new System.Drawing.Rectangle(Pad, 104, 192, 22));
+            popupReport = AddButton(root, "Report", new Rectangle(Pad, 104, 192, 22));
             popupReport.Hit += delegate
             {
                 Safe(delegate
@@ -365,7 +365,7 @@ namespace UnityAC
                     actions.Report(popupTarget, string.Empty);
                 });
             };
-            AddButton(root, "Close", new System.Drawing.Rectangle(Pad, 130, 192, 22))
+            AddButton(root, "Close", new Rectangle(Pad, 130, 192, 22))
                 .Hit += delegate { popup.Visible = false; };
         }
 
@@ -536,7 +536,7 @@ namespace UnityAC
 
         // ---- very plain basic-control helpers --------------------------------------------
 
-        private static HudList AddList(HudFixedLayout layout, System.Drawing.Rectangle rect, params int[] widths)
+        private static HudList AddList(HudFixedLayout layout, Rectangle rect, params int[] widths)
         {
             var list = new HudList();
             layout.AddControl(list, rect);
@@ -556,21 +556,21 @@ namespace UnityAC
             }
         }
 
-        private static HudStaticText AddText(HudFixedLayout layout, string text, System.Drawing.Rectangle rect, Color color)
+        private static HudStaticText AddText(HudFixedLayout layout, string text, Rectangle rect, Color color)
         {
             var control = new HudStaticText { Text = text, TextAlignment = WriteTextFormats.None, TextColor = color };
             layout.AddControl(control, rect);
             return control;
         }
 
-        private static HudTextBox AddTextBox(HudFixedLayout layout, System.Drawing.Rectangle rect)
+        private static HudTextBox AddTextBox(HudFixedLayout layout, Rectangle rect)
         {
             var control = new HudTextBox();
             layout.AddControl(control, rect);
             return control;
         }
 
-        private static HudButton AddButton(HudFixedLayout layout, string text, System.Drawing.Rectangle rect)
+        private static HudButton AddButton(HudFixedLayout layout, string text, Rectangle rect)
         {
             var control = new HudButton { Text = text };
             layout.AddControl(control, rect);
