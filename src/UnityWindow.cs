@@ -67,7 +67,7 @@ namespace UnityAC
         private bool syncingChecks;
 
         // One per chat window, 1..5.
-        private readonly HudCheckBox[] windowBoxes = new HudCheckBox[5];
+        private readonly HudCheckBox[] windowBoxes = new HudCheckBox[ClientConfig.LastChatWindow];
 
         // Skip RefreshAll while the window is hidden; it catches up when the window is next shown.
         private bool stale = true;
@@ -255,10 +255,10 @@ namespace UnityAC
             AddText(layout, "Show Unity chat in:", new Rectangle(Pad, Pad, InnerWidth, 16), HeaderColor);
             for (int i = 0; i < windowBoxes.Length; i++)
             {
-                int target = 1 + i; // 1 = Main, 2-5 = chat tabs
+                int target = ClientConfig.MainChatWindow + i; // 1 = Main, 2-5 = chat tabs
                 var box = new HudCheckBox();
                 layout.AddControl(box, new Rectangle(Pad + i * 76, 22, 72, RowHeight));
-                box.Text = target == 1 ? "Main" : "Chat " + ClientConfig.ChatWindowLabel(target);
+                box.Text = target == ClientConfig.MainChatWindow ? "Main" : "Chat " + ClientConfig.ChatWindowLabel(target);
                 box.Change += delegate
                 {
                     if (syncingChecks) return;
@@ -474,7 +474,7 @@ namespace UnityAC
             try
             {
                 for (int i = 0; i < windowBoxes.Length; i++)
-                    windowBoxes[i].Checked = actions.IsChatWindowOn(1 + i);
+                    windowBoxes[i].Checked = actions.IsChatWindowOn(ClientConfig.MainChatWindow + i);
                 enabledBox.Checked = actions.IsEnabled();
             }
             finally { syncingChecks = false; }
