@@ -209,7 +209,7 @@ namespace UnityAC
 
             // To/Message take the width left of the Send button (64) and a small gap.
             const int sendRight = Width - Pad;
-            const int inputLeft = ThreadWrapChars;
+            const int inputLeft = 58;
             int inputWidth = sendRight - inputLeft - 64 - 6;
             AddText(layout, "To", new Rectangle(Pad, 216, 50, 16), DimColor);
             toInput = AddTextBox(layout, new Rectangle(inputLeft, 214, inputWidth, RowHeight));
