@@ -1,7 +1,5 @@
-// UnityAC
 // Port seam between the UI and the relay client.
 using System;
-using UnityAC;
 
 namespace UnityAC
 {

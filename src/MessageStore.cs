@@ -255,10 +255,10 @@ namespace UnityAC
                 PrivateMessage pm = messages[i];
                 string key = ConversationKey(pm.MyIdentity, pm.OtherIdentity);
 
-                int so; counted.TryGetValue(key, out so);
-                if (so >= KeepPerConversation) continue;
+                int soFar; counted.TryGetValue(key, out soFar);
+                if (soFar >= KeepPerConversation) continue;
 
-                counted[key] = so + 1;
+                counted[key] = soFar + 1;
                 kept.Add(pm);
             }
             kept.Reverse();
