@@ -65,6 +65,8 @@ namespace UnityAC
         // The length of the file when we last read it, so we can notice that another
         // of this player's characters wrote in it since.
         private long loadedLength = -1;
+        // The same for the unread marks, which a character writes without touching the history.
+        private DateTime unreadWrittenUtc;
 
         private static string ConversationKey(string me, string other) { return me + "|" + other; }
 
@@ -100,6 +102,7 @@ namespace UnityAC
                     }
                 }
                 loadedLength = File.Exists(HistoryPath) ? new FileInfo(HistoryPath).Length : 0;
+                unreadWrittenUtc = File.GetLastWriteTimeUtc(UnreadPath);
                 Recount();
             });
         }
@@ -111,13 +114,15 @@ namespace UnityAC
         public void RefreshIfChanged()
         {
             long length;
+            DateTime unreadWritten;
             try
             {
                 length = File.Exists(HistoryPath) ? new FileInfo(HistoryPath).Length : 0;
+                unreadWritten = File.GetLastWriteTimeUtc(UnreadPath);
             }
             catch (IOException) { return; }
 
-            if (length != loadedLength) Load();
+            if (length != loadedLength || unreadWritten != unreadWrittenUtc) Load();
         }
 
         public AddResult Add(PrivateMessage pm, bool unread)
@@ -281,6 +286,7 @@ namespace UnityAC
 
             Directory.CreateDirectory(Identity.Folder);
             File.WriteAllText(UnreadPath, sb.ToString());
+            unreadWrittenUtc = File.GetLastWriteTimeUtc(UnreadPath);
         }
 
         // id, direction, unix time, other name, other server, my name, my server, text

@@ -72,7 +72,8 @@ namespace UnityAC.Tests
 
                 // Alice and Bob play on this PC too; each one's marks stay when the other writes.
                 carol.Type("/ut Alice@Test, for Alice");
-                world.Until(() => alice.Saw("for Alice"), "Alice gets it");
+                world.Until(() => alice.Saw("for Alice") && carol.Saw("for Alice"), "Alice gets it");
+                alice.Type("/unity"); // her window catches up on the history
                 MessageStore reloaded = new MessageStore();
                 reloaded.Load();
                 Assert.Equal(1, reloaded.UnreadFor("bob@test"));
@@ -81,6 +82,11 @@ namespace UnityAC.Tests
                 reloaded.Load();
                 Assert.Equal(0, reloaded.UnreadFor("bob@test"));
                 Assert.Equal(1, reloaded.UnreadFor("alice@test"));
+
+                alice.Type("/ut Carol@Test");
+                reloaded.Load();
+                Assert.Equal(0, reloaded.UnreadFor("bob@test"));
+                Assert.Equal(0, reloaded.UnreadFor("alice@test"));
             }
         }
 
